@@ -92,7 +92,7 @@ namespace QUANEREX.Core.Tools.FileSigner.Tests
         }
 
         [Fact]
-        public void SecondOption_WritesIntoResultFolder()
+        public void SecondOption_WritesIntoResultFolder_GivenFullOrRelativePaths()
         {
             string alg = MakeAlgorithmFolder("Master", "Site");
             string result = Path.Combine(root, "out");
@@ -101,6 +101,11 @@ namespace QUANEREX.Core.Tools.FileSigner.Tests
 
             AssertSignedResult(result);
             Assert.False(File.Exists(Path.Combine(alg, "Algorithm.zip")));
+
+            Run(alg, ExePath, "Master", "Site", "SomePassword", Path.Combine("..", "relative"));
+
+            AssertSignedResult(Path.Combine(root, "relative"));
+            Assert.False(Directory.Exists(Path.Combine(alg, "Unzipping")));
         }
 
         [Fact]

@@ -89,6 +89,7 @@ namespace QUANEREX.Core.Tools.FileSigner
                     }
                 }
                 
+                resultingFolder = Path.GetFullPath(resultingFolder);
                 string tempPath = Path.Combine(resultingFolder, "Temp");
                 
                 X509Certificate2 cert = new X509Certificate2(pkcs12Data.ToArray(), password);
