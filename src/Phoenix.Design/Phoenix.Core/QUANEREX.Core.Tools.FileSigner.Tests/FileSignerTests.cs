@@ -92,7 +92,7 @@ namespace QUANEREX.Core.Tools.FileSigner.Tests
         }
 
         [Fact]
-        public void SecondOption_WritesIntoResultFolder_GivenFullOrRelativePaths()
+        public void SecondOption_WritesIntoResultFolderOrAboveMaster_GivenFullOrRelativePaths()
         {
             string alg = MakeAlgorithmFolder("Master", "Site");
             string result = Path.Combine(root, "out");
@@ -106,6 +106,13 @@ namespace QUANEREX.Core.Tools.FileSigner.Tests
 
             AssertSignedResult(Path.Combine(root, "relative"));
             Assert.False(Directory.Exists(Path.Combine(alg, "Unzipping")));
+
+            Run(alg, ExePath, "Master", "Site", "SomePassword");
+            AssertSignedResult(alg);
+
+            string output = Run(root, ExePath, Path.Combine(alg, "Master") + Path.DirectorySeparatorChar, Path.Combine(alg, "Site") + Path.DirectorySeparatorChar, "SomePassword");
+            Assert.Contains("Your signed file is located at: " + alg + Environment.NewLine, output);
+            Assert.False(File.Exists(Path.Combine(alg, "Master", "Algorithm.zip")));
         }
 
         [Fact]

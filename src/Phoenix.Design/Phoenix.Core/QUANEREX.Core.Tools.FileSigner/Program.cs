@@ -55,7 +55,7 @@ namespace QUANEREX.Core.Tools.FileSigner
 
             if (string.IsNullOrEmpty(resultingFolder))
             {
-                resultingFolder = Path.GetDirectoryName(masterPath);
+                resultingFolder = Path.GetDirectoryName(Path.GetFullPath(masterPath).TrimEnd(Path.DirectorySeparatorChar));
             }
 
             if (args.Length == 4)
