@@ -115,16 +115,16 @@ namespace QUANEREX.Core.Tools.FileSigner
 
         public bool CheckForSubDirectoryNames(List<string> dirNames, bool exactlyThose)
         {
-            List<string> stuff = Directory.GetDirectories(UnzippedBasePath).ToList();
+            List<string> subDirectories = Directory.GetDirectories(UnzippedBasePath).ToList();
 
-            if(exactlyThose && dirNames.Count != stuff.Count)
+            if(exactlyThose && dirNames.Count != subDirectories.Count)
             {
                 return false;
             }
 
             foreach (string name in dirNames)
             {
-                if (!stuff.Contains(name))
+                if (!subDirectories.Contains(name))
                 {
                     return false;
                 }
