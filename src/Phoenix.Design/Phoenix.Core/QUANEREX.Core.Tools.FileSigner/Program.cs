@@ -186,9 +186,9 @@ namespace QUANEREX.Core.Tools.FileSigner
 
         private static bool IsSingleFolderMode(string[] args)
         {
-            string firstFolder = args[1];
+            string sitePath = args[1];
 
-            if (!Directory.Exists(firstFolder))
+            if (!Directory.Exists(sitePath))
             {
                 return true;
             }
