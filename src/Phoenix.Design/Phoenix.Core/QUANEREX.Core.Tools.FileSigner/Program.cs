@@ -49,7 +49,7 @@ namespace QUANEREX.Core.Tools.FileSigner
 
                 if (args.Length == 4)
                 {
-                    resultingFolder = args[2];
+                    resultingFolder = args[3];
                 }
             }
 
